@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Data;
+using System.Data.SQLite;
+
+namespace DatabaseAdapter
+{
+	/// <summary>
+	/// Adapter for underlying SQLite databases;
+	/// </summary>
+	public class DatabaseAdapter : DatabaseInterface
+	{
+		//---------------------------------------------------------------
+		/// <summary>
+		/// exec
+		/// </summary>
+		public void exec(string dbFilePath, string sql)
+		{
+			lock (m_lock)
+			{
+				//--- heck if it is SQLite3
+				StreamReader fileReader = new StreamReader(dbFilePath);
+				string headString = fileReader.ReadLine();
+				fileReader.Close();
+				fileReader.Dispose();
+
+				if (headString.Contains("SQLite format 3"))//SQLite 3
+				{
+					new Sqlite3().exec(dbFilePath, sql);
+				}
+				else//SQLite 2
+				{
+					new Sqlite2().exec(dbFilePath, sql);
+				}
+				
+			}//lock
+		}//exec()
+
+		//---------------------------------------------------------------
+		/// <summary>
+		/// getTable
+		/// </summary>
+		public DataTable getTable(string dbFilePath, string sql)
+		{
+			DataTable dataTable = new DataTable();
+
+			lock (m_lock)
+			{	
+				//--- heck if it is SQLite3
+				StreamReader fileReader = new StreamReader(dbFilePath);
+				string headString = fileReader.ReadLine();
+				fileReader.Close();
+				fileReader.Dispose();
+
+				if (headString.Contains("SQLite format 3"))//SQLite 3
+				{
+					dataTable = new Sqlite3().getTable(dbFilePath, sql);
+				}
+				else//SQLite 2
+				{
+					dataTable = new Sqlite2().getTable(dbFilePath, sql);
+				}
+			}//lock
+
+			return dataTable;
+		}//getTable()
+
+		//---------------------------------------------------------------
+		/// <summary>
+		/// DebugTable
+		/// </summary>
+		public static void DebugTable(DataTable table)
+		{
+			int rows = table.Rows.Count;
+			int cols = table.Columns.Count;
+			for (int c = 0; c < table.Columns.Count; c++)
+			{
+				string s = table.Columns[c].ToString();
+			}
+
+			for (int c = 0; c < table.Columns.Count; c++)
+			{
+			}
+
+			for (int r = 0; r < rows; r++)
+			{
+				DataRow datarow = table.Rows[r];
+
+				for (int c = 0; c < cols; c++)
+				{
+					string s = datarow[c].ToString();
+
+					if (s.Length > 20)
+					{
+						s = s.Substring(0, 17) + "...";
+					}
+				}
+			}
+
+			for (int c = 0; c < table.Columns.Count; c++)
+			{
+			}
+		}//DebugTable()
+
+		//---------------------------------------------------------------
+		/// <summary>
+		/// test
+		/// </summary>
+		public bool test(string sql)
+		{
+			string[] sqlArray = sql.Split(';');
+
+			for (int i = 0; i < sqlArray.Length; i++)
+			{
+				string sql2 = sqlArray[i];
+				bool flag = false;
+				for (int k = 1; (i + k) < sqlArray.Length && flag == false; k++)
+				{
+					string sql3 = sqlArray[i + k];
+					string sql4 = sql3.Substring(0, ((sql3.Length > 11) ? 11 : sql3.Length)).ToLower();
+					if (sql4.Contains("commit") || sql4.Contains("insert") || sql4.Contains("update") || sql4.Contains("delete") || sql4.Contains("create") || sql4.Contains("drop") || sql4.Contains("select") || sql4.Contains("begin") || sql4.Contains("alter"))
+					{
+						flag = true;
+						i = i + k - 1;
+					}
+					else
+					{
+						sql2 = sql2 + ";" + sqlArray[i + k];
+					}
+				}
+				string tmp = sql2.Substring(0, ((sql2.Length > 8) ? 8 : sql2.Length)).ToLower();
+				if (!sql2.ToLower().Contains("begin") && !sql2.ToLower().Contains("commit"))
+				{
+				}
+			}
+			return true;
+		}//test(
+
+		static private object m_lock = new object();
+
+	}//class
+}//namespace
