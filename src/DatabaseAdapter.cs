@@ -77,11 +77,15 @@ namespace DatabaseAdapter
 			for (int c = 0; c < table.Columns.Count; c++)
 			{
 				string s = table.Columns[c].ToString();
+				System.Diagnostics.Debug.Write(s.PadRight(20) + "|");
 			}
+			System.Diagnostics.Debug.WriteLine("");
 
 			for (int c = 0; c < table.Columns.Count; c++)
 			{
+				System.Diagnostics.Debug.Write(new string('-', 20) + "+");
 			}
+			System.Diagnostics.Debug.WriteLine("");
 
 			for (int r = 0; r < rows; r++)
 			{
@@ -95,12 +99,16 @@ namespace DatabaseAdapter
 					{
 						s = s.Substring(0, 17) + "...";
 					}
+					System.Diagnostics.Debug.Write(s.PadRight(20) + "|");
 				}
+				System.Diagnostics.Debug.WriteLine("");
 			}
 
 			for (int c = 0; c < table.Columns.Count; c++)
 			{
+				System.Diagnostics.Debug.Write(new string('-', 20) + "+");
 			}
+			System.Diagnostics.Debug.WriteLine("");
 		}//DebugTable()
 
 		//---------------------------------------------------------------
@@ -132,6 +140,7 @@ namespace DatabaseAdapter
 				string tmp = sql2.Substring(0, ((sql2.Length > 8) ? 8 : sql2.Length)).ToLower();
 				if (!sql2.ToLower().Contains("begin") && !sql2.ToLower().Contains("commit"))
 				{
+					System.Diagnostics.Debug.WriteLine(sql2);
 				}
 			}
 			return true;

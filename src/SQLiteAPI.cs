@@ -19,7 +19,7 @@ namespace DatabaseAdapter
 		public static extern void SQLiteFreeTable(IntPtr table);
 
 		[DllImport("SQLiteDll.dll", EntryPoint = "sqlite_exec", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int SQLiteExec(IntPtr sqlite, byte[] sql, IntPtr callBack, object param, out string[] error);
+		public static extern int SQLiteExec(IntPtr sqlite, byte[] sql, IntPtr callBack, IntPtr param, out string[] error);
 	}
 
 	public class SQLiteAPI64
@@ -37,7 +37,7 @@ namespace DatabaseAdapter
 	    public static extern void SQLiteFreeTable(IntPtr table);
 
 	    [DllImport("SQLiteDll64.dll", EntryPoint = "sqlite_exec", CallingConvention = CallingConvention.Cdecl)]
-	    public static extern int SQLiteExec(IntPtr sqlite, byte[] sql, IntPtr callBack, object param, out string[] error);
+	    public static extern int SQLiteExec(IntPtr sqlite, byte[] sql, IntPtr callBack, IntPtr param, out string[] error);
 	}
 
 	public class SQLiteAPI
@@ -84,13 +84,13 @@ namespace DatabaseAdapter
 
 	    public static int SQLiteExec(IntPtr sqlite, string sql, IntPtr callBack, object param, out string[] error)
 	    {
-	        byte[] defalutBytes = Encoding.Default.GetBytes(sql);
+	        byte[] defalutBytes = Encoding.Default.GetBytes(sql + "\0");
 	        byte[] utf8Bytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, defalutBytes);
 	        int IntPtrSize = IntPtr.Size;
 	        if (IntPtrSize == 4)
-	            return SQLiteAPI32.SQLiteExec(sqlite, utf8Bytes, callBack, param, out error);
+	            return SQLiteAPI32.SQLiteExec(sqlite, utf8Bytes, callBack, IntPtr.Zero, out error);
 	        else
-	            return SQLiteAPI64.SQLiteExec(sqlite, utf8Bytes, callBack, param, out error);
+	            return SQLiteAPI64.SQLiteExec(sqlite, utf8Bytes, callBack, IntPtr.Zero, out error);
 	    }
 	}
 }

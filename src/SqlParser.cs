@@ -69,6 +69,7 @@ namespace DatabaseAdapter
                 }
                 else if (txt.ToLower().IndexOf("primary key") >= 0)
                 {
+                    this.ParsePrimartKey(st, txt);
                     return;//就是指到该行结束处了。
                 }
                 #region 解析带注释
