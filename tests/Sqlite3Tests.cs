@@ -57,7 +57,7 @@ namespace DatabaseAdapterTests
 			Assert.Equal("y", table.Rows[1]["name"]);
 
 			DataTable bad = adapter.getTable(path, "select * from nosuch");
-			Assert.Equal(0, bad.Rows.Count);
+			Assert.Empty(bad.Rows);
 			Assert.Equal(0, bad.Columns.Count);
 		}
 
