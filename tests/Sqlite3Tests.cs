@@ -58,7 +58,7 @@ namespace DatabaseAdapterTests
 
 			DataTable bad = adapter.getTable(path, "select * from nosuch");
 			Assert.Empty(bad.Rows);
-			Assert.Equal(0, bad.Columns.Count);
+			Assert.Empty(bad.Columns);
 		}
 
 		[Fact]
