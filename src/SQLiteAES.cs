@@ -71,7 +71,7 @@ namespace DatabaseAdapter
 						}
 						catch (System.Exception)
 						{
-							System.IO.File.Delete(fi.FullName);
+							throw;
 						}
 					}
 				}

@@ -13,7 +13,7 @@ namespace DatabaseAdapter
 		public static extern void SQLiteClose(IntPtr sqlite);
 
 		[DllImport("SQLiteDll.dll", EntryPoint = "sqlite_get_table", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int SQLiteGetTable(IntPtr sqlite, string sql, IntPtr table, ref int row, ref int column, out string[] error);
+		public static extern int SQLiteGetTable(IntPtr sqlite, [MarshalAs(UnmanagedType.LPUTF8Str)] string sql, IntPtr table, ref int row, ref int column, out string[] error);
 
 		[DllImport("SQLiteDll.dll", EntryPoint = "sqlite_free_table", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SQLiteFreeTable(IntPtr table);
@@ -31,7 +31,7 @@ namespace DatabaseAdapter
 	    public static extern void SQLiteClose(IntPtr sqlite);
 
 	    [DllImport("SQLiteDll64.dll", EntryPoint = "sqlite_get_table", CallingConvention = CallingConvention.Cdecl)]
-	    public static extern int SQLiteGetTable(IntPtr sqlite, string sql, IntPtr table, ref int row, ref int column, out string[] error);
+	    public static extern int SQLiteGetTable(IntPtr sqlite, [MarshalAs(UnmanagedType.LPUTF8Str)] string sql, IntPtr table, ref int row, ref int column, out string[] error);
 
 	    [DllImport("SQLiteDll64.dll", EntryPoint = "sqlite_free_table", CallingConvention = CallingConvention.Cdecl)]
 	    public static extern void SQLiteFreeTable(IntPtr table);
@@ -84,8 +84,7 @@ namespace DatabaseAdapter
 
 	    public static int SQLiteExec(IntPtr sqlite, string sql, IntPtr callBack, object param, out string[] error)
 	    {
-	        byte[] defalutBytes = Encoding.Default.GetBytes(sql + "\0");
-	        byte[] utf8Bytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, defalutBytes);
+	        byte[] utf8Bytes = Encoding.UTF8.GetBytes(sql + "\0");
 	        int IntPtrSize = IntPtr.Size;
 	        if (IntPtrSize == 4)
 	            return SQLiteAPI32.SQLiteExec(sqlite, utf8Bytes, callBack, IntPtr.Zero, out error);

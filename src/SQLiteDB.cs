@@ -126,7 +126,7 @@ namespace DatabaseAdapter
 			for (int i = 0; i < column; i++)
 			{
 				IntPtr valueAddr = Marshal.ReadIntPtr(startAddr, pos);
-				dt.Columns.Add(Marshal.PtrToStringAnsi(valueAddr));
+				dt.Columns.Add(Marshal.PtrToStringUTF8(valueAddr));
 				pos += IntPtr.Size;
 			}
 			return pos;
@@ -163,11 +163,7 @@ namespace DatabaseAdapter
 						}
 					}
 					//
-					if (bytes.Count > 0)
-					{
-						byte[] defaultBytes = Encoding.Convert(Encoding.UTF8, Encoding.Default, bytes.ToArray());
-						dr[i] = Encoding.Default.GetString(defaultBytes);
-					}
+					dr[i] = Encoding.UTF8.GetString(bytes.ToArray());
 				}
 				offset += IntPtr.Size;
 			}

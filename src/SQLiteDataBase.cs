@@ -127,7 +127,7 @@ namespace DatabaseAdapter
             {
                 this.Open();
                 DataTable tab = m_sqliteDB.GetTableBySQL(sql);
-                if (tab.Rows.Count == 0 && tab.Columns.Count == 0)
+                if (tab.Rows.Count == 0 && tab.Columns.Count == 0 && tableName != SQLiteStruct.SQLiteMASTER)
                     FillNullTable(tab, this.DbStruct[tableName]);
                 tab.TableName = tableName;
                 return tab;
@@ -184,6 +184,7 @@ namespace DatabaseAdapter
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     sql = "begin;";
                 }
@@ -198,6 +199,7 @@ namespace DatabaseAdapter
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 
@@ -325,7 +327,7 @@ namespace DatabaseAdapter
                 }
                 else
                 {
-                    values += string.Format("'{0}',", value);
+                    values += row[i] is DBNull ? "null," : string.Format("'{0}',", value);
                 }
             }
             if (names != string.Empty && values != string.Empty)
@@ -351,7 +353,7 @@ namespace DatabaseAdapter
             string kvs = "";
             for (int i = 0; i < columns.Count; i++)
             {
-                kvs += string.Format("{0}='{1}' and ", columns[i].ColumnName, row[i, DataRowVersion.Original].ToString().Replace("'", "''"));
+                kvs += row[i, DataRowVersion.Original] is DBNull ? string.Format("{0} is null and ", columns[i].ColumnName) : string.Format("{0}='{1}' and ", columns[i].ColumnName, row[i, DataRowVersion.Original].ToString().Replace("'", "''"));
             }
             if (kvs != string.Empty)
             {
@@ -374,8 +376,8 @@ namespace DatabaseAdapter
             string kvs = "";
             for (int i = 0; i < columns.Count; i++)
             {
-                kvs += string.Format("{0}='{1}',", columns[i].ColumnName, row[i, DataRowVersion.Current].ToString().Replace("'", "''"));
-                keys += string.Format("{0}='{1}' and ", columns[i].ColumnName, row[i, DataRowVersion.Original].ToString().Replace("'", "''"));
+                kvs += row[i, DataRowVersion.Current] is DBNull ? string.Format("{0}=null,", columns[i].ColumnName) : string.Format("{0}='{1}',", columns[i].ColumnName, row[i, DataRowVersion.Current].ToString().Replace("'", "''"));
+                keys += row[i, DataRowVersion.Original] is DBNull ? string.Format("{0} is null and ", columns[i].ColumnName) : string.Format("{0}='{1}' and ", columns[i].ColumnName, row[i, DataRowVersion.Original].ToString().Replace("'", "''"));
                 if (!isUpdateValue && row[i, DataRowVersion.Current].ToString() != row[i, DataRowVersion.Original].ToString())
                 {
                     isUpdateValue = true;

@@ -80,7 +80,7 @@ namespace DatabaseAdapter
 		{
 			get
 			{
-				string tmpMsg = "";
+				string tmpMsg = base.Message;
 				if (errorMsg != null)
 				{
 					for (int i = 0; i < errorMsg.Length; i++)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace DatabaseAdapter
 {
@@ -62,12 +63,11 @@ namespace DatabaseAdapter
                     txt_columns = "";
                 }
 
-                if (txt.ToLower().IndexOf("unique") >= 0
-                    || txt.ToLower().IndexOf("foreign key") >= 0)
+                if (Regex.IsMatch(txt, @"^\s*(constraint\s+\S+\s+)?(unique|foreign\s+key)\b", RegexOptions.IgnoreCase))
                 {
                     break;
                 }
-                else if (txt.ToLower().IndexOf("primary key") >= 0)
+                else if (Regex.IsMatch(txt, @"^\s*(constraint\s+\S+\s+)?primary\s+key\b", RegexOptions.IgnoreCase))
                 {
                     this.ParsePrimartKey(st, txt);
                     return;//就是指到该行结束处了。

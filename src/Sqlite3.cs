@@ -193,6 +193,7 @@ namespace DatabaseAdapter
 			{
 				dataAdapter = new SQLiteDataAdapter(sql, m_con);
 				dataAdapter.Fill(dataTable);
+				dataAdapter.Dispose();
 				
 				return dataTable;
 			}

@@ -119,6 +119,8 @@ void sqlite_close(sqlite *handle)
 	FILE *f;
 	if (handle == NULL)
 		return;
+	if (!sqlite3_get_autocommit(handle->db))
+		sqlite3_exec(handle->db, "rollback", NULL, NULL, NULL);
 	image = sqlite3_serialize(handle->db, "main", &size, 0);
 	f = fopen(handle->path, "wb");
 	if (f != NULL)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using DatabaseAdapter;
 using Xunit;
 
@@ -28,6 +29,7 @@ namespace DatabaseAdapterTests
 		{
 			string path = NewSqlite2File(null);
 			DatabaseAdapter.DatabaseAdapter adapter = new DatabaseAdapter.DatabaseAdapter();
+			Assert.Empty(adapter.getTable(path, "select * from sqlite_master").Rows);
 			adapter.exec(path, "create table t(a text, b int)");
 			adapter.exec(path, "insert into t values ('x', 1); insert into t values ('y', 2)");
 
@@ -48,6 +50,11 @@ namespace DatabaseAdapterTests
 			for (int i = 0; i < 5001; i++)
 				list.Add(string.Format("insert into pet values ('p{0}');", i));
 			db.ExeNonQuery(list);
+			Assert.Equal("5001", db.ExcDataTable("select count(*) as n from pet", "pet").Rows[0][0]);
+			//--- a failing statement in a full batch or in the last one is raised, and its batch is not written
+			list[4999] = "insert into nosuch values (1);";
+			Assert.Throws<DatabaseAdapter.SQLiteException>(() => db.ExeNonQuery(list));
+			Assert.Throws<DatabaseAdapter.SQLiteException>(() => db.ExeNonQuery(new List<string> { "insert into pet values ('q');", "insert into nosuch values (1);" }));
 			Assert.Equal("5001", db.ExcDataTable("select count(*) as n from pet", "pet").Rows[0][0]);
 
 			DataTable person = db.GetTableByName("person");
@@ -76,25 +83,36 @@ namespace DatabaseAdapterTests
 			Assert.Equal("'none'", table.FieldList[1].Default);
 			Assert.Equal(" key, given by hand", table.FieldList[0].Remark);
 			Assert.Null(db.DbStruct["nosuch"]);
+
+			//--- inline primary key and unique, and a name holding "unique", are fields; a table constraint ends them
+			db = new SQLiteDataBase(NewSqlite2File("create table k(id integer primary key, email text unique, unique_no int, age int, unique (email, age))"));
+			Assert.Equal(new[] { "id", "email", "unique_no", "age" }, db.DbStruct["k"].FieldList.Select(f => f.FieldName));
 		}
 
 		[Fact]
 		public void SaveDataTableWritesAddedModifiedAndDeletedRows()
 		{
-			string path = NewSqlite2File(Person + ";create table pet(name text);insert into person values (1, 'ann', 30);insert into person values (2, 'bob', 40)");
+			string path = NewSqlite2File(Person + ";create table pet(name text);insert into person values (1, 'ann', 30);insert into person values (2, 'bob', 40);insert into person values (4, 'dee', null);insert into person values (5, '', null)");
 			SQLiteDataBase db = new SQLiteDataBase(path);
 			DataTable person = db.GetTableByName("person");
 			DataTable pet = db.GetTableByName("pet");
 			person.Rows[0]["age"] = "31";
 			person.Rows[1].Delete();
+			person.Rows[2]["name"] = "di";
+			person.Rows[3].Delete();
 			person.Rows.Add("3", "cy", "50");
+			person.Rows.Add("6", "", DBNull.Value);
 			pet.Rows.Add("rex");
 			db.SaveDataTable(new[] { person, pet });
 
 			DataTable after = db.ExcDataTable("select id, name, age from person order by id", "person");
-			Assert.Equal(2, after.Rows.Count);
+			Assert.Equal(4, after.Rows.Count);
 			Assert.Equal(new object[] { "1", "ann", "31" }, after.Rows[0].ItemArray);
 			Assert.Equal(new object[] { "3", "cy", "50" }, after.Rows[1].ItemArray);
+			//--- a null column is written as null, and found by the update and the delete
+			Assert.Equal(new object[] { "4", "di", DBNull.Value }, after.Rows[2].ItemArray);
+			Assert.Equal(new object[] { "6", "", DBNull.Value }, after.Rows[3].ItemArray);
+			Assert.Equal("2", db.ExcDataTable("select count(*) from person where age is null", "person").Rows[0][0]);
 			Assert.Equal("rex", db.GetTableByName("pet").Rows[0][0]);
 
 			Assert.Throws<Exception>(() => db.SaveDataTable(new DataTable()));

@@ -82,12 +82,11 @@ namespace DatabaseAdapterTests
 			Assert.Equal(plain, File.ReadAllBytes(top));
 			Assert.Equal(plain, File.ReadAllBytes(deep));
 
-			//--- a .db that doesn't decrypt is deleted
+			//--- a .db that doesn't decrypt is kept as it is, and the error surfaces
 			string broken = Path.Combine(sub, "broken.db");
 			File.WriteAllBytes(broken, new byte[] { 1, 2, 3, 4, 5 });
-			DatabaseAdapter.SQLiteAES.dbDecrypt(root);
-			Assert.False(File.Exists(broken));
-			Assert.True(File.Exists(deep));
+			Assert.ThrowsAny<Exception>(() => DatabaseAdapter.SQLiteAES.dbDecrypt(root));
+			Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(broken));
 		}
 	}
 }
