@@ -19,7 +19,7 @@ namespace DatabaseAdapter
 		{
 			lock (m_lock)
 			{
-				//--- heck if it is SQLite3
+				//--- check if it is SQLite3
 				StreamReader fileReader = new StreamReader(dbFilePath);
 				string headString = fileReader.ReadLine();
 				fileReader.Close();
@@ -47,7 +47,7 @@ namespace DatabaseAdapter
 
 			lock (m_lock)
 			{	
-				//--- heck if it is SQLite3
+				//--- check if it is SQLite3
 				StreamReader fileReader = new StreamReader(dbFilePath);
 				string headString = fileReader.ReadLine();
 				fileReader.Close();
@@ -121,26 +121,26 @@ namespace DatabaseAdapter
 
 			for (int i = 0; i < sqlArray.Length; i++)
 			{
-				string sql2 = sqlArray[i];
+				string statement = sqlArray[i];
 				bool flag = false;
 				for (int k = 1; (i + k) < sqlArray.Length && flag == false; k++)
 				{
-					string sql3 = sqlArray[i + k];
-					string sql4 = sql3.Substring(0, ((sql3.Length > 11) ? 11 : sql3.Length)).ToLower();
-					if (sql4.Contains("commit") || sql4.Contains("insert") || sql4.Contains("update") || sql4.Contains("delete") || sql4.Contains("create") || sql4.Contains("drop") || sql4.Contains("select") || sql4.Contains("begin") || sql4.Contains("alter"))
+					string nextPart = sqlArray[i + k];
+					string nextHead = nextPart.Substring(0, ((nextPart.Length > 11) ? 11 : nextPart.Length)).ToLower();
+					if (nextHead.Contains("commit") || nextHead.Contains("insert") || nextHead.Contains("update") || nextHead.Contains("delete") || nextHead.Contains("create") || nextHead.Contains("drop") || nextHead.Contains("select") || nextHead.Contains("begin") || nextHead.Contains("alter"))
 					{
 						flag = true;
 						i = i + k - 1;
 					}
 					else
 					{
-						sql2 = sql2 + ";" + sqlArray[i + k];
+						statement = statement + ";" + sqlArray[i + k];
 					}
 				}
-				string tmp = sql2.Substring(0, ((sql2.Length > 8) ? 8 : sql2.Length)).ToLower();
-				if (!sql2.ToLower().Contains("begin") && !sql2.ToLower().Contains("commit"))
+				string tmp = statement.Substring(0, ((statement.Length > 8) ? 8 : statement.Length)).ToLower();
+				if (!statement.ToLower().Contains("begin") && !statement.ToLower().Contains("commit"))
 				{
-					System.Diagnostics.Debug.WriteLine(sql2);
+					System.Diagnostics.Debug.WriteLine(statement);
 				}
 			}
 			return true;

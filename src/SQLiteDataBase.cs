@@ -286,7 +286,7 @@ namespace DatabaseAdapter
                         this.DeleteRow(row);
                         break;
                     case DataRowState.Modified:
-                        this.ModifieRow(row);
+                        this.ModifyRow(row);
                         break;
                 }
             }
@@ -367,7 +367,7 @@ namespace DatabaseAdapter
         /// 执行修改操作
         /// </summary>
         /// <param name="row">给定的DataRow</param>
-        private void ModifieRow(DataRow row)
+        private void ModifyRow(DataRow row)
         {
             DataTable tab = row.Table;
             DataColumnCollection columns = tab.Columns;

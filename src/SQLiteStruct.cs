@@ -59,9 +59,9 @@ namespace DatabaseAdapter
         /// <returns>返回DataTable的主表</returns>
         private DataTable GetMasterTable()
         {
-            SQLiteDataBase adopter = new SQLiteDataBase(this.DbPath);
-            DataTable tab = adopter.ExcDataTable("select * from sqlite_master where type='table'", SQLiteMASTER);
-            adopter.Close();
+            SQLiteDataBase db = new SQLiteDataBase(this.DbPath);
+            DataTable tab = db.ExcDataTable("select * from sqlite_master where type='table'", SQLiteMASTER);
+            db.Close();
             return tab;
         }
 

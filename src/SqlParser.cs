@@ -69,7 +69,7 @@ namespace DatabaseAdapter
                 }
                 else if (Regex.IsMatch(txt, @"^\s*(constraint\s+\S+\s+)?primary\s+key\b", RegexOptions.IgnoreCase))
                 {
-                    this.ParsePrimartKey(st, txt);
+                    this.ParsePrimaryKey(st, txt);
                     return;//就是指到该行结束处了。
                 }
                 #region 解析带注释
@@ -116,7 +116,7 @@ namespace DatabaseAdapter
             return txt_columns;
         }
 
-        private int ParsePrimartKey(SQLiteTable st, string txt)
+        private int ParsePrimaryKey(SQLiteTable st, string txt)
         {
             int firstIndex = txt.IndexOf("(");
             int lastIndex = txt.IndexOf(")");
@@ -199,12 +199,12 @@ namespace DatabaseAdapter
 
         public static string[] Split(string txt, string separator)
         {
-            List<string> retstribg = new List<string>();
+            List<string> retList = new List<string>();
             string[] items = txt.Split(separator.ToCharArray());
             for (int j = 0; j < items.Length; j++)
                 if (items[j] != separator && items[j] != string.Empty)
-                    retstribg.Add(items[j]);
-            return retstribg.ToArray();
+                    retList.Add(items[j]);
+            return retList.ToArray();
         }
     }
 

@@ -19,16 +19,16 @@ namespace DatabaseAdapter
 		/// </summary>
 		public void exec(string dbFilePath, string sql)
 		{
-			SQLiteConnection m_dbConnection = null;
+			SQLiteConnection dbConnection = null;
 			SQLiteCommand cmd = null;
 			try
 			{
 				//--- open db
-				m_dbConnection = new SQLiteConnection("Data Source=" + dbFilePath);
-				m_dbConnection.Open();
+				dbConnection = new SQLiteConnection("Data Source=" + dbFilePath);
+				dbConnection.Open();
 
 				//--- execute sql
-				cmd = new SQLiteCommand(sql, m_dbConnection);
+				cmd = new SQLiteCommand(sql, dbConnection);
 				cmd.ExecuteNonQuery();
 				
 			}
@@ -47,8 +47,8 @@ namespace DatabaseAdapter
 				//--- close db
 			  try 
 			  { 
-					m_dbConnection.Close();
-					m_dbConnection.Dispose();
+					dbConnection.Close();
+					dbConnection.Dispose();
 					// taking care of a closed by unreleased file stream
 					GC.Collect();
 					GC.WaitForPendingFinalizers();
@@ -66,17 +66,17 @@ namespace DatabaseAdapter
 		public DataTable getTable(string dbFilePath, string sql)
 		{
 			DataTable dataTable = new DataTable();
-			SQLiteConnection m_dbConnection = null;
-			SQLiteDataAdapter sqlite_ds = null;
+			SQLiteConnection dbConnection = null;
+			SQLiteDataAdapter dataAdapter = null;
 				
 			try
 			{
 				//--- open db
-				m_dbConnection = new SQLiteConnection("Data Source=" + dbFilePath);
-				m_dbConnection.Open();
+				dbConnection = new SQLiteConnection("Data Source=" + dbFilePath);
+				dbConnection.Open();
 
-				sqlite_ds = new SQLiteDataAdapter(sql, m_dbConnection);
-				sqlite_ds.Fill(dataTable);
+				dataAdapter = new SQLiteDataAdapter(sql, dbConnection);
+				dataAdapter.Fill(dataTable);
 			}
 			catch (System.Exception e)
 			{
@@ -87,14 +87,14 @@ namespace DatabaseAdapter
 				//--- close db
 					try 
 					{ 
-						sqlite_ds.Dispose();
+						dataAdapter.Dispose();
 					}				
 					catch (System.Exception){}
 
 					try 
 					{ 
-						m_dbConnection.Close();
-						m_dbConnection.Dispose();
+						dbConnection.Close();
+						dbConnection.Dispose();
 						// taking care of a closed by unreleased file stream
 						GC.Collect();
 						GC.WaitForPendingFinalizers();
