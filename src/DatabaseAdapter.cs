@@ -137,7 +137,6 @@ namespace DatabaseAdapter
 						statement = statement + ";" + sqlArray[i + k];
 					}
 				}
-				string tmp = statement.Substring(0, ((statement.Length > 8) ? 8 : statement.Length)).ToLower();
 				if (!statement.ToLower().Contains("begin") && !statement.ToLower().Contains("commit"))
 				{
 					System.Diagnostics.Debug.WriteLine(statement);

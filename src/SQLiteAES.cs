@@ -64,16 +64,7 @@ namespace DatabaseAdapter
 
 					var _buf = System.IO.File.ReadAllBytes(fi.FullName);
 					if (!isDecrypted(_buf))
-					{
-						try
-						{
-							System.IO.File.WriteAllBytes(fi.FullName, decrypt(_buf));
-						}
-						catch (System.Exception)
-						{
-							throw;
-						}
-					}
+						System.IO.File.WriteAllBytes(fi.FullName, decrypt(_buf));
 				}
 
 			}
@@ -122,7 +113,6 @@ namespace DatabaseAdapter
 
 		// 暗号化済みか否かを判別
 		const string SQLite2FileDescription = "** This file contains an SQLite 2.1 database **";
-		private static List<string> dbFullName = new List<string>();
 
 		private static string key = "YOUR_KEY";
 		private static string iv = "YOUR__IV";

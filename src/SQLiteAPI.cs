@@ -44,8 +44,7 @@ namespace DatabaseAdapter
 	{
 	    public static IntPtr SQLiteOpen(string fileName, int mode, out string[] error)
 	    {
-	        int IntPtrSize = IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	            return SQLiteAPI32.SQLiteOpen(fileName, mode, out error);
 	        else
 	            return SQLiteAPI64.SQLiteOpen(fileName, mode, out error);
@@ -54,8 +53,7 @@ namespace DatabaseAdapter
 
 	    public static void SQLiteClose(IntPtr sqlite)
 	    {
-	        int IntPtrSize = IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	            SQLiteAPI32.SQLiteClose(sqlite);
 	        else
 	            SQLiteAPI64.SQLiteClose(sqlite);
@@ -64,8 +62,7 @@ namespace DatabaseAdapter
 
 	    public static int SQLiteGetTable(IntPtr sqlite, string sql, IntPtr table, ref int row, ref int column, out string[] error)
 	    {
-	        int IntPtrSize = IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	            return SQLiteAPI32.SQLiteGetTable(sqlite, sql, table, ref row, ref column, out error);
 	        else
 	            return SQLiteAPI64.SQLiteGetTable(sqlite, sql, table, ref row, ref column, out error);
@@ -74,8 +71,7 @@ namespace DatabaseAdapter
 
 	    public static void SQLiteFreeTable(IntPtr table)
 	    {
-	        int IntPtrSize = IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	            SQLiteAPI32.SQLiteFreeTable(table);
 	        else
 	            SQLiteAPI64.SQLiteFreeTable(table);
@@ -85,8 +81,7 @@ namespace DatabaseAdapter
 	    public static int SQLiteExec(IntPtr sqlite, string sql, IntPtr callBack, object param, out string[] error)
 	    {
 	        byte[] utf8Bytes = Encoding.UTF8.GetBytes(sql + "\0");
-	        int IntPtrSize = IntPtr.Size;
-	        if (IntPtrSize == 4)
+	        if (IntPtr.Size == 4)
 	            return SQLiteAPI32.SQLiteExec(sqlite, utf8Bytes, callBack, IntPtr.Zero, out error);
 	        else
 	            return SQLiteAPI64.SQLiteExec(sqlite, utf8Bytes, callBack, IntPtr.Zero, out error);

@@ -148,9 +148,6 @@ namespace DatabaseAdapter
             {
                 this.Open();
 
-                Byte[] b = Encoding.Default.GetBytes(sql);
-                Encoding.Convert(Encoding.Default, Encoding.UTF8, b);
-
                 m_sqliteDB.ExecuteSQL(sql, new object());
             }
             catch (Exception err)
@@ -178,14 +175,7 @@ namespace DatabaseAdapter
                 if ((i + 1) % 5000 == 0)
                 {
                     sql += "commit;";
-                    try
-                    {
-                        this.ExeNonQuery(sql);
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    this.ExeNonQuery(sql);
                     sql = "begin;";
                 }
             }
@@ -193,14 +183,7 @@ namespace DatabaseAdapter
             if (!string.IsNullOrEmpty(sql))
             {
                 sql += "commit;";
-                try
-                {
-                    this.ExeNonQuery(sql);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                this.ExeNonQuery(sql);
             }
 
             #endregion
@@ -388,7 +371,7 @@ namespace DatabaseAdapter
                 row.AcceptChanges();
                 return;
             }
-            if (kvs != string.Empty && kvs != string.Empty)
+            if (kvs != string.Empty && keys != string.Empty)
             {
                 kvs = kvs.Substring(0, kvs.Length - 1);
                 keys = keys.Substring(0, keys.Length - 5);

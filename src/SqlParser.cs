@@ -12,7 +12,6 @@ namespace DatabaseAdapter
             sql = sql.Replace("\r", "");
 
             int startIndex = sql.IndexOf("(");
-            int lastIndex = sql.LastIndexOf(")");
 
             string txt_head = sql.Substring(0, startIndex);
             string txt_columns = sql.Substring(startIndex, sql.Length - txt_head.Length);
