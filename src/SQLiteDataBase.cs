@@ -238,7 +238,7 @@ namespace DatabaseAdapter
         /// <returns>返回DataTable类型的数据结构</returns>
         public DataTable GetTableByName(string tableName)
         {
-            if (this.DbStruct[tableName] == null && tableName.ToLower() != "sqlite_master")
+            if (this.DbStruct[tableName] == null && tableName.ToLower() != SQLiteStruct.SQLiteMASTER)
                 throw new Exception("Table not exists in " + ConnectionString);
             string sql = string.Format("select * from {0}", tableName);
             DataTable tab = this.ExcDataTable(sql, tableName);
